@@ -1,0 +1,1 @@
+/* Stand-in for the game runtime's miniz folder: empty, the stand-in game unpacks nothing. */
