@@ -7,7 +7,7 @@ using Xunit;
 namespace Asphalt5Setup.Tests {
     public class InstallTests {
         [Fact]
-        public void WindowInstallsPlaysAndOpensA337Build() {
+        public void WindowInstallsAndPlaysA337Build() {
             string dir = TestApk.NewFolder(), inst = Path.Combine(dir, "game");
             string apk = TestApk.Write(dir, "lib/armeabi/libasphalt5.so", TestApk.Functions337());
             using (var form = new MainForm(Options.Parse(new[] { "--force", "--apk", apk, "--dir", inst }))) {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -9,7 +8,7 @@ namespace Asphalt5Setup.Tests {
     public class StartTests {
         [Fact]
         public void SilentStartWithMissingApkFailsIntoItsLog() {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string dir = TestApk.NewFolder();
             string log = Path.Combine(dir, "logs", "setup.log");
             int rc = Program.Main(new[] { "--silent", "--apk", Path.Combine(dir, "none.apk"), "--dir", dir, "--log", log });
             Assert.Equal(1, rc);
