@@ -70,7 +70,12 @@ namespace Asphalt5Setup {
             SetInputs(false);
             LogBox.Clear();
             var log = new InstallLog(options.Log, DirBox.Text);
-            Action<string> write = line => { LogBox.AppendText(line + Environment.NewLine); log.Write(line); };
+            // Output lines of the translator and the compiler come from other threads, so the log box
+            // is always written on the UI thread, in the order the lines came.
+            Action<string> write = line => {
+                log.Write(line);
+                BeginInvoke((Action)(() => LogBox.AppendText(line + Environment.NewLine)));
+            };
             try {
                 result = Installer.Run(ApkBox.Text, DirBox.Text, ShortcutBox.Checked, options.Force, options.KeepBuild,
                     (text, percent) => { Bar.Value = percent; Status.Text = text; }, write);
