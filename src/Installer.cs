@@ -19,7 +19,7 @@ namespace Asphalt5Setup
             if (!File.Exists(Paths.BuilderZip) && !Paths.HasEmbeddedBuilder)
                 throw new FileNotFoundException(
                     "The installer is missing its builder payload.\n\n" +
-                    "Download the full Asphalt5Setup.exe from the release page.");
+                    "Download the full " + Paths.SetupExe + " from the release page.");
 
             dir = Path.GetFullPath(dir);
             log("Install dir: " + dir);
@@ -114,7 +114,7 @@ namespace Asphalt5Setup
             // ---- 5. Compile (long step) ----
             progress("Compiling the game (this can take 10-20 minutes)...", 40);
             string gcc = Path.Combine(tcbin, "gcc.exe");
-            string outExe = Path.Combine(build, "Asphalt5.exe");
+            string outExe = Path.Combine(build, Paths.GameExe);
             string args = BuildArgs(src, gen, outExe, prof);
             log("gcc " + args);
             rc = Run(gcc, args, build, tcbin, log, true, 40, 92, progress, "Compiling");
@@ -133,7 +133,7 @@ namespace Asphalt5Setup
 
             // ---- 7. Install ----
             progress("Installing the game...", 95);
-            string gameExe = Path.Combine(dir, "Asphalt5.exe");
+            string gameExe = Path.Combine(dir, Paths.GameExe);
             // An existing installed executable is overwritten.
             File.Copy(outExe, gameExe, true);
             log("Installed " + gameExe);
