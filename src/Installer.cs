@@ -240,7 +240,7 @@ namespace Asphalt5Setup
                 Is337 = true,
                 Label = label,
                 SoEntry = "lib/armeabi/libasphalt5.so",
-                ExpectedSha = "c4c4a804ccbc827f709c09b998a19b56984f02718f438da2138858fbbfdc5d5d",
+                ExpectedSha = Paths.ExpectedSha337,
                 DataName = "GloftA5HD337",
                 DataUrl = "http://dl.gameloft.com/hdplus/android/asphalt5/Samsung_P1000_Galaxy_Tab/ml/3.3.3/AndroidResources_PVRT.zip",
                 DataBytes = 138863062,
@@ -256,7 +256,7 @@ namespace Asphalt5Setup
                 Is341 = true,
                 Label = label,
                 SoEntry = "lib/armeabi/libasphalt5.so",
-                ExpectedSha = "2966c986c73e71e7d2fa791a2f3a371749c7db183d7c40ff6641a57f01b78206",
+                ExpectedSha = Paths.ExpectedSha341,
                 DataName = "GloftA5HD341",
                 DataUrl = "http://dl.gameloft.com/hdplus/android/asphalt5/motorola/ml/3.4.2/Asphalt5_Android_FULL_PVRT_342.zip",
                 DataBytes = 107213398,
@@ -271,7 +271,7 @@ namespace Asphalt5Setup
             {
                 Label = label,
                 SoEntry = "lib/armeabi-v7a/libasphalt5.so",
-                ExpectedSha = "9889bd964a1a8284901ce6a6c9d08cc4f501a1fba12a04048c782aa8051c6d07",
+                ExpectedSha = Paths.ExpectedSha324,
                 DataName = "GloftA5HD",
             };
         }
@@ -298,16 +298,13 @@ namespace Asphalt5Setup
                 }
             }
 
-            const string sha341 = "2966c986c73e71e7d2fa791a2f3a371749c7db183d7c40ff6641a57f01b78206";
-            const string sha337 = "c4c4a804ccbc827f709c09b998a19b56984f02718f438da2138858fbbfdc5d5d";
-            const string sha324 = "9889bd964a1a8284901ce6a6c9d08cc4f501a1fba12a04048c782aa8051c6d07";
             // Both 3.4.1 and 3.3.7 keep the library under lib/armeabi, so only the hash tells them
             // apart. The exact matches are checked before any forced fallback.
-            if (hasArmeabi && string.Equals(shaArmeabi, sha341, StringComparison.OrdinalIgnoreCase))
+            if (hasArmeabi && string.Equals(shaArmeabi, Paths.ExpectedSha341, StringComparison.OrdinalIgnoreCase))
                 return Profile341("Asphalt 5 HD 3.4.1");
-            if (hasArmeabi && string.Equals(shaArmeabi, sha337, StringComparison.OrdinalIgnoreCase))
+            if (hasArmeabi && string.Equals(shaArmeabi, Paths.ExpectedSha337, StringComparison.OrdinalIgnoreCase))
                 return Profile337("Asphalt 5 HD 3.3.7");
-            if (hasV7A && string.Equals(shaV7A, sha324, StringComparison.OrdinalIgnoreCase))
+            if (hasV7A && string.Equals(shaV7A, Paths.ExpectedSha324, StringComparison.OrdinalIgnoreCase))
                 return Profile324("Asphalt 5 HD 3.2.4");
 
             if (!force)
@@ -320,7 +317,7 @@ namespace Asphalt5Setup
             // forced: pick the closest match
             if (hasArmeabi)
             {
-                if (string.Equals(shaArmeabi, sha341, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(shaArmeabi, Paths.ExpectedSha341, StringComparison.OrdinalIgnoreCase))
                     return Profile341("Asphalt 5 HD 3.4.1 (forced)");
                 return Profile337("Asphalt 5 HD 3.3.7 (forced)");
             }

@@ -7,7 +7,7 @@ namespace Asphalt5Setup {
     internal static class Paths {
         public const string GameExe = "Asphalt5.exe";
         public const string SetupExe = "Asphalt5Setup.exe";
-        public const string ExpectedSha = "9889bd964a1a8284901ce6a6c9d08cc4f501a1fba12a04048c782aa8051c6d07";
+        public const string ExpectedSha324 = "9889bd964a1a8284901ce6a6c9d08cc4f501a1fba12a04048c782aa8051c6d07";
         public const string ExpectedSha337 = "c4c4a804ccbc827f709c09b998a19b56984f02718f438da2138858fbbfdc5d5d";
         public const string ExpectedSha341 = "2966c986c73e71e7d2fa791a2f3a371749c7db183d7c40ff6641a57f01b78206";
 
