@@ -242,10 +242,10 @@ namespace Asphalt5Setup
                 SoEntry = "lib/armeabi/libasphalt5.so",
                 ExpectedSha = Paths.ExpectedSha337,
                 DataName = "GloftA5HD337",
-                DataUrl = "http://dl.gameloft.com/hdplus/android/asphalt5/Samsung_P1000_Galaxy_Tab/ml/3.3.3/AndroidResources_PVRT.zip",
-                DataBytes = 138863062,
-                DataSha = "203b2ab5cfc2ef4ae8c2a8d650462a506288760d21a0284c99fd5b5cce319af3",
-                DataUncompressed = 220975120,
+                DataUrl = DataManifest337.Url,
+                DataBytes = DataManifest337.CompressedBytes,
+                DataSha = DataManifest337.Sha256,
+                DataUncompressed = DataManifest337.UncompressedBytes,
             };
         }
 
@@ -258,10 +258,10 @@ namespace Asphalt5Setup
                 SoEntry = "lib/armeabi/libasphalt5.so",
                 ExpectedSha = Paths.ExpectedSha341,
                 DataName = "GloftA5HD341",
-                DataUrl = "http://dl.gameloft.com/hdplus/android/asphalt5/motorola/ml/3.4.2/Asphalt5_Android_FULL_PVRT_342.zip",
-                DataBytes = 107213398,
-                DataSha = "4e02757dd2e8a7684f647397bba4196663c04180a0ead5c2b9422c72fa9adc5c",
-                DataUncompressed = 163555751,
+                DataUrl = DataManifest341.Url,
+                DataBytes = DataManifest341.CompressedBytes,
+                DataSha = DataManifest341.Sha256,
+                DataUncompressed = DataManifest341.UncompressedBytes,
             };
         }
 
